@@ -1,0 +1,17 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
+using Allevik.Framework.Core.NetCore;
+
+namespace Allevik.Framework.FileChecker;
+
+public class ServiceAutoRegister : IAllevikServiceRegister
+{
+    /// <summary>
+    /// TryAdd keeps an IFileCheckService that was registered earlier.
+    /// </summary>
+    public void ConfigureServices(IServiceCollection services, IConfiguration configuration, IHostEnvironment hostEnvironment)
+    {
+        // Add services to the container.
+        services.TryAddSingleton<IFileCheckService, FileCheckService>();
+    }
+}

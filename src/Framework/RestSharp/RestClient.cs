@@ -1,0 +1,61 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Allevik.Framework.HttpClients;
+
+namespace Allevik.Framework.RestSharp
+{
+    public class RestClient
+    {
+        private readonly HttpRequestMessage requestMessage;
+
+        public int Timeout { get; set; } = 180;
+
+        public RestClient(string url)
+        {
+            requestMessage = new HttpRequestMessage();
+            requestMessage.RequestUri = new System.Uri(url);
+        }
+
+        public RestResponse Execute(RestRequest request)
+        {
+            // https://learn.microsoft.com/zh-cn/aspnet/web-api/overview/advanced/calling-a-web-api-from-a-net-client
+            using (var client = AllevikContexts.Context.RootServiceProvider.GetRequiredService<IHttpClientFactory>().CreateClient(NamedHttpClients.Default))
+            {
+                if (Timeout > 0)
+                    client.Timeout = System.TimeSpan.FromSeconds(Timeout);
+
+                requestMessage.Headers.TryAddWithoutValidation("Cookie", string.Join(";", request.Cookies.Select(x => x.Key + "=" + x.Value)));
+                foreach (var kv in request.Headers)
+                {
+                    requestMessage.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
+                }
+
+                if (request.ParameterType == ParameterType.RequestBody)
+                    requestMessage.Content = new StringContent(request.Content, Encoding.UTF8, request.ContentType);
+
+                requestMessage.Method = new HttpMethod(request._httpMethod);
+                try
+                {
+                    HttpResponseMessage httpResponseMessage =
+                        client.SendAsync(requestMessage).GetAwaiter().GetResult();
+                    return new RestResponse(httpResponseMessage)
+                    {
+                        StatusCode = httpResponseMessage.StatusCode,
+                        Content = httpResponseMessage.Content.ReadAsStringAsync().GetAwaiter().GetResult()
+                    };
+                }
+                catch (HttpRequestException e)
+                {
+                    return new RestResponse()
+                    {
+                        StatusCode = e.StatusCode,
+                        ErrorMessage = e.FullMessage(),
+                    };
+                }
+            }
+        }
+    }
+}
