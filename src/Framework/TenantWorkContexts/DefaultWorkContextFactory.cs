@@ -23,7 +23,7 @@ public class DefaultWorkContextFactory : DefaultWorkContextCoreFactory<DefaultWo
     {
         if (sourceWorkContext == null)
             return;
-        if ((inheritFlags & PropertiesInheritFlag.Tenant) == PropertiesInheritFlag.Tenant)
+        if ((inheritFlags & PropertiesInheritFlag.TenantInfo) == PropertiesInheritFlag.TenantInfo)
             targetWorkContext.Tenant = sourceWorkContext.Tenant.CloneByAssignMode<ITenantInfo>(assignMode);
     }
 }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using Allevik.Framework.Constants;
 
 namespace Allevik.Framework.WorkContexts;
 

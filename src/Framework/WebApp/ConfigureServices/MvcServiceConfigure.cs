@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Mvc.Razor;
 using Allevik.Framework.WebApp.Hosting;
 using Allevik.Framework.Infrastructure;
+using Allevik.Framework.Infrastructure.TypeFinders;
 
 namespace Allevik.Framework.WebApp.ConfigureServices;
 
@@ -29,6 +30,11 @@ public class MvcServiceConfigure : IAllevikCoreServiceRegister
         {
             localLogger.LogInformation("Configure MvcOptions");
             applicationBuildOptions.ConfigureMvcOptions?.Invoke(options, Singleton<AllevikApplicationBuildContext>.Instance);
+            foreach (var mvcOptionsConfig in Singleton<ITypeFinder>.Instance.FindClassesOfType<IAllevikMvcOptionsConfig>(true)
+                         .Select(x => (IAllevikMvcOptionsConfig)Activator.CreateInstance(x)).OrderBy(x => x.Order))
+            {
+                mvcOptionsConfig.ConfigureMvcOptions(options, applicationWorkContext.Configuration, applicationWorkContext.HostEnvironment);
+            }
             localLogger.LogInformation("MvcOptions Configure Completed");
         });
         localLogger.LogInformation("Configure MvcBuilder");

@@ -1,6 +1,3 @@
-using Allevik.Framework.Initialization;
-using Allevik.Framework.Tenant.Managment;
-using Allevik.Framework.WorkContexts.TenantWorkContext;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 

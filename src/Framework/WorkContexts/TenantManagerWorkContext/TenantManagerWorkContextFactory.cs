@@ -3,9 +3,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Allevik.Framework.Initialization;
-using Allevik.Framework.Tenant.Managment;
-using Allevik.Framework.WorkContexts.TenantWorkContext;
 
 namespace Allevik.Framework.WorkContexts.TenantManagerWorkContext
 {

@@ -1,0 +1,3 @@
+using Allevik.Framework.WebApp.Hosting;
+
+AllevikApplication.StartApplication();
