@@ -40,6 +40,7 @@ public static class WorkContextServiceExtensions
         var workContext = serviceProvider.GetRequiredService<IWorkContextCoreFactory>()
             .CreateWorkContext(serviceProvider, contextName, parent?.WorkContext);
         Current.Value = new WorkContextNode { WorkContext = workContext, Parent = parent };
+        WorkContextTraceTable.Instance.Add(workContext);
         return workContext;
     }
 
@@ -48,7 +49,12 @@ public static class WorkContextServiceExtensions
     /// </summary>
     public static void DisposeCurrentWorkContext(this IServiceProvider serviceProvider)
     {
-        Current.Value = Current.Value?.Parent;
+        var current = Current.Value;
+        if (current != null)
+        {
+            WorkContextTraceTable.Instance.Remove(current.WorkContext);
+            Current.Value = current.Parent;
+        }
     }
 
     public static IWorkContextCore GetCurrentWorkContext(this IServiceProvider serviceProvider)

@@ -6,9 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Allevik.Framework.WebApp.Exceptions;
-using Allevik.Framework.WebApp.Session;
-using Allevik.Framework.WebApp.Utils;
+using Allevik.Framework.Extensions;
 using Allevik.Framework.WorkContexts;
 
 namespace Allevik.Framework.WebApp.Middleware
