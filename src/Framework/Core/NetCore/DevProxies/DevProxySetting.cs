@@ -33,12 +33,17 @@ public static class DevProxyServiceCollectionExtensions
 {
     public static IServiceCollection AddDevProxy(this IServiceCollection services, IConfiguration configuration)
     {
-        var setting = configuration.GetSection("DevProxySetting").Get<DevProxySetting>() ?? new DevProxySetting();
-        setting.ForwardConfigs ??= new List<DevProxyForwardConfig>();
-        services.AddSingleton(setting);
+        services.AddSingleton(ReadDevProxySetting(configuration));
         // Redirects and cookies pass through to the caller as the remote host sent them.
         services.AddHttpClient("dev_env_forward_host")
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
         return services;
+    }
+
+    internal static DevProxySetting ReadDevProxySetting(IConfiguration configuration)
+    {
+        var setting = configuration.GetSection("DevProxySetting").Get<DevProxySetting>() ?? new DevProxySetting();
+        setting.ForwardConfigs ??= new List<DevProxyForwardConfig>();
+        return setting;
     }
 }
