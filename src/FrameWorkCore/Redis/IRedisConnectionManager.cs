@@ -11,4 +11,6 @@ public interface IRedisConnectionManager
     void Dispose(string connectionString, ConnectionMultiplexer conn);
 
     ConnectionMultiplexer GetConnection(string connectionString);
+
+    Task<ConnectionMultiplexer> GetConnectionAsync(string connectionString);
 }

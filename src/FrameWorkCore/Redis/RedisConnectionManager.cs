@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Polly;
-using Allevik.Framework.AllevikContexts;
+using Allevik.Framework;
 using StackExchange.Redis;
 
 namespace Allevik.FrameWorkCore.Redis;

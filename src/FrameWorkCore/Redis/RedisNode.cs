@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Polly;
-using Allevik.Framework.AllevikContexts;
+using Allevik.Framework;
 using StackExchange.Redis;
 
 namespace Allevik.FrameWorkCore.Redis
@@ -39,7 +39,7 @@ namespace Allevik.FrameWorkCore.Redis
         /// </summary>
         public async Task<T?> GetAsync<T>(Func<IDatabase, Task<T?>> fn)
         {
-            var connMgr = Context.RootServiceProvider.GetRequiredService<IRedisConnectionManager>();
+            var connMgr = AllevikContexts.Context.RootServiceProvider.GetRequiredService<IRedisConnectionManager>();
             try
             {
                 var conn = await connMgr.GetConnectionAsync(RedisConnectionString).ConfigureAwait(false);
@@ -47,7 +47,7 @@ namespace Allevik.FrameWorkCore.Redis
             }
             catch (Exception ex)
             {
-                var _logger = Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
+                var _logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
                 _logger.LogError(ex, "RedisNode.GetAsync failed, node: {NodeName}", NodeName);
                 throw;
             }
@@ -61,7 +61,7 @@ namespace Allevik.FrameWorkCore.Redis
         {
             IDatabase? db = null;
             ConnectionMultiplexer? conn = null;
-            var connMgr = Context.RootServiceProvider.GetRequiredService<IRedisConnectionManager>();
+            var connMgr = AllevikContexts.Context.RootServiceProvider.GetRequiredService<IRedisConnectionManager>();
             try
             {
                 conn = connMgr.GetConnection(RedisConnectionString);
@@ -72,7 +72,7 @@ namespace Allevik.FrameWorkCore.Redis
             }
             catch (Exception ex)
             {
-                var _logger = Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
+                var _logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
                 var message = $"RedisNode command failed";
                 _logger.LogError(ex, message);
                 // Any failure returns default, which is false for Set and null or 0 for Get.
