@@ -78,7 +78,31 @@ public class TestController : ControllerBase
         return "slow";
     }
 
+    [AcceptVerbs("GET", "POST", "PUT", "DELETE", Route = "/test/echo")]
+    public async Task<ApiEcho> Echo()
+    {
+        using var reader = new StreamReader(Request.Body);
+        return new ApiEcho
+        {
+            Method = Request.Method,
+            Header = Request.Headers["X-Api"],
+            Cookie = Request.Cookies["c"],
+            Body = await reader.ReadToEndAsync()
+        };
+    }
+
+    [HttpGet("/test/fail")]
+    public IActionResult Fail() => StatusCode(503);
+
     [HttpGet("/api/internal/ping")]
     [HttpGet("/api/local/ping")]
     public string Ping() => "local";
+}
+
+public class ApiEcho
+{
+    public string Method { get; set; }
+    public string Header { get; set; }
+    public string Cookie { get; set; }
+    public string Body { get; set; }
 }
