@@ -9,7 +9,7 @@ public class CsvCoreHelper
         using var sr = new StreamReader(fileStream, leaveOpen: true);
         // Each row is checked against a cell that starts with =, +, -, @, tab or carriage return;
         // the pipes inside the brackets are matched as literal characters too.
-        var re = new Regex(@"(^[=|+|-|@|\t|\r])");
+        var re = new Regex(@"(^[=|+|\-|@|\t|\r])");
         string? line;
         // One-based row counter, used only in the error message; a multi-line quoted cell counts
         // as several rows here.

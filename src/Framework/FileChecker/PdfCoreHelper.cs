@@ -1,6 +1,5 @@
 using iText.Kernel.Pdf;
 using System.Text;
-using iText.Kernel.Pdf.Action;
 
 namespace Allevik.Framework.FileChecker;
 
