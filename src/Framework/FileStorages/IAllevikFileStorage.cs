@@ -33,5 +33,5 @@ public interface IAllevikFileStorage : IDisposable
     /// 获取目录的状态， 如果使用S3存储， 返回的内容和目录无关， 返回的是默认的文件夹
     /// </summary>
     /// <returns>source又创建时间, size文件夹下文件大小的总和, etag: S3专用项, 如果不是S3存储， 会返回s3的类型</returns>
-    (DateTime lastUpdatedOn, long size, string etag) GetObjectStat(string path, CancellationToken cancellationToken = default);
+    (DateTime LastModified, long Size, string ETag) GetObjectStat(string path, CancellationToken cancellationToken = default);
 }

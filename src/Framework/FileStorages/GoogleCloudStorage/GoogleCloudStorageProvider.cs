@@ -140,7 +140,7 @@ namespace Allevik.Framework.FileStorages.GoogleCloudStorage
             return Task.FromResult(result.ToList());
         }
 
-        public (DateTime LastModified, long Length, string ETag) GetObjectStat(string path, CancellationToken cancellationToken = default)
+        public (DateTime LastModified, long Size, string ETag) GetObjectStat(string path, CancellationToken cancellationToken = default)
         {
             var item = StorageClient.GetObject(BucketName, BuildObjectName(path));
             return (

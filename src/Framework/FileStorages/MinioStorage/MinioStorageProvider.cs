@@ -2,6 +2,7 @@ using Minio;
 using Minio.DataModel;
 using Minio.DataModel.Args;
 using Minio.Exceptions;
+using Minio.ApiEndpoints;
 using System.Reactive.Linq;
 
 namespace Allevik.Framework.FileStorages.MinioStorage;
