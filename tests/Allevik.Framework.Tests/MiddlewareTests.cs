@@ -97,9 +97,14 @@ public class MiddlewareTests
         Assert.Contains("not a valid switch", await Client.GetStringAsync("/req_stat/switch/NoSuchSwitch"));
 
         var slow = Client.GetStringAsync("/test/slow");
-        await Task.Delay(500);
-        var running = JObject.Parse(await Client.GetStringAsync("/req_stat/work_context"));
-        Assert.Contains(running["EventLogs"]["Item1"], x => ((string)x["ContextId"]).EndsWith(":/test/slow"));
+        var seen = false;
+        while (!seen && !slow.IsCompleted)
+        {
+            var running = JObject.Parse(await Client.GetStringAsync("/req_stat/work_context"));
+            seen = running["EventLogs"]["Item1"].Any(x => ((string)x["ContextId"]).EndsWith(":/test/slow"));
+            await Task.Delay(50);
+        }
+        Assert.True(seen);
         Assert.Equal("slow", await slow);
 
         var thrown = JObject.Parse(await Client.GetStringAsync("/test/throw"));

@@ -74,7 +74,7 @@ public class TestController : ControllerBase
     [HttpGet("/test/slow")]
     public async Task<string> Slow()
     {
-        await Task.Delay(1500);
+        await Task.Delay(3000);
         return "slow";
     }
 
