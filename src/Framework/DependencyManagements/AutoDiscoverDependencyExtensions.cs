@@ -1,4 +1,5 @@
 using System.Reflection;
+using Allevik.Framework.Infrastructure.TypeFinders;
 
 namespace Allevik.Framework.DependencyManagements;
 
@@ -32,7 +33,7 @@ public static class AutoDiscoverDependencyExtensions
     /// </summary>
     public static IServiceCollection AutoDiscoverDependencyService(this IServiceCollection services, IEnumerable<Assembly> assemblies)
     {
-        var types = assemblies.SelectMany(x => x.GetTypes())
+        var types = assemblies.SelectMany(DefaultTypeFinder.GetLoadableTypes)
             .Where(x => x.IsClass && !x.IsAbstract && !x.IsGenericTypeDefinition);
         foreach (var type in types)
         {

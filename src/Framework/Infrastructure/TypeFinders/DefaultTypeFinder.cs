@@ -31,7 +31,7 @@ public class DefaultTypeFinder : ITypeFinder
         return assemblies.ToList();
     }
 
-    private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+    internal static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
     {
         try
         {

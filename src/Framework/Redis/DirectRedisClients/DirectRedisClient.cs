@@ -131,12 +131,25 @@ public class DirectRedisClient : IRedisClient
 
     public Task<bool> StringGetBitAsync(string key, long offset) => Node.GetAsync(db => db.StringGetBitAsync(key, offset));
 
+    private static KeyValuePair<RedisKey, RedisValue>[] PrefixedPairs(string prefixKey, KeyValuePair<string, string>[] kvs)
+        => kvs.Select(x => new KeyValuePair<RedisKey, RedisValue>(prefixKey + x.Key, x.Value)).ToArray();
+
     public void StringMSet(string prefixKey, KeyValuePair<string, string>[] kvs, TimeSpan? expiry = null, When when = When.Always)
-        => StringMSetAsync(prefixKey, kvs, expiry, when).GetAwaiter().GetResult();
+    {
+        var pairs = PrefixedPairs(prefixKey, kvs);
+        Node.Set(db =>
+        {
+            var written = db.StringSet(pairs, when.ToWhen());
+            if (written && expiry != null)
+                foreach (var pair in pairs)
+                    db.KeyExpire(pair.Key, expiry);
+            return written;
+        });
+    }
 
     public async Task StringMSetAsync(string prefixKey, KeyValuePair<string, string>[] kvs, TimeSpan? expiry = null, When when = When.Always)
     {
-        var pairs = kvs.Select(x => new KeyValuePair<RedisKey, RedisValue>(prefixKey + x.Key, x.Value)).ToArray();
+        var pairs = PrefixedPairs(prefixKey, kvs);
         await Node.GetAsync(async db =>
         {
             var written = await db.StringSetAsync(pairs, when.ToWhen());
