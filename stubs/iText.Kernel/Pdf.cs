@@ -3,6 +3,7 @@
 // reads the document with the PdfPig package. As in iText, PdfArray.Get, its enumerator and
 // PdfDictionary.Get return resolved objects. Malformed input throws.
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Tokens;
@@ -25,11 +26,17 @@ public class PdfReader
 public class PdfDocument
 {
     private readonly PigDocument _document;
+    // The cross-reference table by object number (the first entry of a number), read once.
+    private readonly Dictionary<long, IndirectReference> _references;
+    private readonly int _numberOfPdfObjects;
 
     public PdfDocument(PdfReader reader)
     {
         _document = PigDocument.Open(reader.Bytes);
         _document.AddPageFactory(new RawPageFactory());
+        _references = _document.Structure.CrossReferenceTable.ObjectOffsets.Keys
+            .DistinctBy(x => x.ObjectNumber).ToDictionary(x => x.ObjectNumber);
+        _numberOfPdfObjects = (int)_references.Keys.DefaultIfEmpty(0).Max();
     }
 
     /// <summary>
@@ -63,17 +70,13 @@ public class PdfDocument
     /// <summary>
     /// The highest object number in the cross-reference table.
     /// </summary>
-    public int GetNumberOfPdfObjects()
-        => (int)_document.Structure.CrossReferenceTable.ObjectOffsets.Keys.Select(x => x.ObjectNumber).DefaultIfEmpty(0).Max();
+    public int GetNumberOfPdfObjects() => _numberOfPdfObjects;
 
     /// <summary>
     /// The object with that number, or null when there is none.
     /// </summary>
     public PdfObject GetPdfObject(int objectNumber)
-    {
-        var reference = _document.Structure.CrossReferenceTable.ObjectOffsets.Keys.FirstOrDefault(x => x.ObjectNumber == objectNumber);
-        return reference.ObjectNumber == objectNumber ? Wrap(_document.Structure.TokenScanner.Get(reference)?.Data) : null;
-    }
+        => _references.TryGetValue(objectNumber, out var reference) ? Wrap(_document.Structure.TokenScanner.Get(reference)?.Data) : null;
 
     public int GetNumberOfPages() => _document.NumberOfPages;
 

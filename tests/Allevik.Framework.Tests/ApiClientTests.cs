@@ -44,7 +44,7 @@ public class ApiClientTests
     }
 
     [Fact]
-    public void Rest_client_sends_method_headers_cookies_and_body()
+    public void Rest_client_sends_method_headers_cookies_and_body_or_none()
     {
         var request = new RestRequest(Method.PUT);
         request.AddHeader("X-Api", "rest");
@@ -57,6 +57,10 @@ public class ApiClientTests
         Assert.Equal("rest", (string)echo["header"]);
         Assert.Equal("cookie-value", (string)echo["cookie"]);
         Assert.Equal("the body", (string)echo["body"]);
+
+        var get = new RestClient(Url("/test/echo")).Execute(new RestRequest(Method.GET));
+        Assert.Equal(HttpStatusCode.OK, get.StatusCode);
+        Assert.Equal("GET", (string)JObject.Parse(get.Content)["method"]);
     }
 
     [Fact]

@@ -72,6 +72,8 @@ public class FileStorageTests
         using var storage = new MinioStorageProvider(connectionString);
         await storage.MinioClient.MakeBucketAsync(new MakeBucketArgs().WithBucket(bucket));
         await StoreReadListAndDelete(storage);
+        Assert.Empty(await storage.GetFilesAsync("empty/"));
+        Assert.Empty(await storage.GetDirectoriesAsync("empty/"));
 
         await Assert.ThrowsAsync<NotSupportedException>(() => storage.RenameAsync("dir/sub/b.txt", "moved.txt"));
         Assert.False(MinioStorageConnectionString.TryParse($"http://{Endpoint}/{bucket}", out _));

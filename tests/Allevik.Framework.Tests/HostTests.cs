@@ -5,6 +5,7 @@ using Allevik.Framework.WorkContexts;
 using Allevik.Framework.WorkContexts.TenantWorkContexts;
 using Allevik.Framework.WorkContexts.TenantWorkContexts.WorkContextProperties;
 using Allevik.Framework.WorkContexts.WmsWorkContexts;
+using AllevikApp;
 using AutoMapper;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,7 @@ public class HostTests
         Assert.IsType<DiscoveredService>(scope.ServiceProvider.GetService<IDiscoveredService>());
         Assert.Equal(123, Services.GetRequiredService<IOptions<MvcOptions>>().Value.MaxModelValidationErrors);
         Assert.True(_fixture.StartupInitCalled);
+        Assert.True(AppRequestPiplineRegister.FoundFrameworkHandlers);
         Assert.Equal(LogEventLevel.Error, _fixture.LevelAtStart);
     }
 

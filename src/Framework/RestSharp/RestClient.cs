@@ -33,7 +33,7 @@ namespace Allevik.Framework.RestSharp
                     requestMessage.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
                 }
 
-                if (request.ParameterType == ParameterType.RequestBody)
+                if (request.ParameterType == ParameterType.RequestBody && request.Content != null)
                     requestMessage.Content = new StringContent(request.Content, Encoding.UTF8, request.ContentType);
 
                 requestMessage.Method = new HttpMethod(request._httpMethod);

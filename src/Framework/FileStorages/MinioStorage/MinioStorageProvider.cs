@@ -109,7 +109,7 @@ public class MinioStorageProvider : IAllevikFileStorage
     {
         // The listing is non-recursive, so keys in deeper folders show up as directory items, not
         // files.
-        var observable = ListObjectAsync(directoryPath, isRecursiveSearch: false, cancellationToken);
+        var observable = ListObjectAsync(directoryPath, isRecursiveSearch: false, cancellationToken).Replay().AutoConnect();
         var directoriesList = new List<string>();
         var subscription = observable.Subscribe(
                 item => {
@@ -122,7 +122,7 @@ public class MinioStorageProvider : IAllevikFileStorage
             );
 
         // 等待枚举完成
-        observable.Wait();
+        observable.DefaultIfEmpty().Wait();
 
         return await Task.FromResult(directoriesList);
 
@@ -130,7 +130,7 @@ public class MinioStorageProvider : IAllevikFileStorage
 
     public async Task<List<string>> GetDirectoriesAsync(string directoryPath, CancellationToken cancellationToken = default)
     {
-        var observable = ListObjectAsync(directoryPath,  isRecursiveSearch: false, cancellationToken);
+        var observable = ListObjectAsync(directoryPath,  isRecursiveSearch: false, cancellationToken).Replay().AutoConnect();
         var directoriesList = new List<string>();
         var subscription = observable.Subscribe(
                 item => {
@@ -144,7 +144,7 @@ public class MinioStorageProvider : IAllevikFileStorage
             );
 
         // 等待枚举完成
-        observable.Wait();
+        observable.DefaultIfEmpty().Wait();
 
         return await Task.FromResult(directoriesList);
     }

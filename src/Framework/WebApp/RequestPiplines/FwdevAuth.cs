@@ -75,10 +75,9 @@ namespace Allevik.Framework.WebApp.RequestPiplines
                 throw new Exception("无效的AccessToken");
             }
 
-            // This repeats the lifetime check without clock skew. Note ValidFrom and ValidTo are
-            // UTC while DateTime.Now is local time.
-            if (validatedToken.ValidFrom > DateTime.Now
-                || validatedToken.ValidTo < DateTime.Now)
+            // This repeats the lifetime check without clock skew.
+            if (validatedToken.ValidFrom > DateTime.UtcNow
+                || validatedToken.ValidTo < DateTime.UtcNow)
             {
                 throw new Exception("AccessToken过期");
             }
