@@ -45,6 +45,14 @@ public class FileStorageTests
         Assert.True(await storage.IsExistAsync("dir/a.txt"));
         await storage.DeleteAsync("dir/a.txt");
         Assert.False(await storage.IsExistAsync("dir/a.txt"));
+
+        // A stream just written, still at its end, is stored whole; the root lists with an empty path.
+        var written = new MemoryStream();
+        written.Write("root"u8);
+        await storage.PutAsync(written, "root.txt");
+        Assert.Equal("root", await ReadText(storage, "root.txt"));
+        Assert.Equal(new[] { "root.txt" }, await storage.GetFilesAsync(""));
+        Assert.Equal(new[] { "dir/" }, await storage.GetDirectoriesAsync(""));
     }
 
     [Fact]
@@ -57,6 +65,11 @@ public class FileStorageTests
         });
         await storage.S3Client.PutBucketAsync(bucket);
         await StoreReadListAndDelete(storage);
+
+        // More than one page (1000 entries) of listing.
+        await Task.WhenAll(Enumerable.Range(0, 1001).Select(i => PutText(storage, $"many/a{i:D4}", "x")).Append(PutText(storage, "many/z/x", "x")));
+        Assert.Equal(1001, (await storage.GetFilesAsync("many/")).Count);
+        Assert.Equal(new[] { "many/z/" }, await storage.GetDirectoriesAsync("many/"));
 
         await storage.RenameAsync("dir/sub/b.txt", "moved.txt");
         Assert.False(await storage.IsExistAsync("dir/sub/b.txt"));

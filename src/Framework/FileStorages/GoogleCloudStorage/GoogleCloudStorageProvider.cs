@@ -151,6 +151,7 @@ namespace Allevik.Framework.FileStorages.GoogleCloudStorage
 
         public void Dispose()
         {
+            _storageClient?.Dispose();
         }
 
         /// <summary>

@@ -69,6 +69,8 @@ public class MinioStorageProvider : IAllevikFileStorage
 
     public async Task PutAsync(Stream stream, string path, CancellationToken cancellationToken = default)
     {
+        // The declared size is the whole length, so the stream is rewound to upload all of it.
+        stream.Position = 0;
         await this.MinioClient.PutObjectAsync(new PutObjectArgs()
             .WithStreamData(stream)
             .WithBucket(this.ConnectionString.BucketName)
@@ -152,8 +154,8 @@ public class MinioStorageProvider : IAllevikFileStorage
     private IObservable<Item> ListObjectAsync(string directoryPath, bool isRecursiveSearch, CancellationToken cancellationToken)
     {
         // A slash is appended so that "a" lists the contents of "a/" and not siblings such as
-        // "ab.txt".
-        var objectName = directoryPath.EndsWith("/") ? directoryPath : directoryPath + "/";
+        // "ab.txt"; an empty path lists the bucket root.
+        var objectName = directoryPath == "" || directoryPath.EndsWith("/") ? directoryPath : directoryPath + "/";
         var listObjectsArgs = new ListObjectsArgs()
             .WithBucket(this.ConnectionString.BucketName)
             .WithPrefix(objectName)

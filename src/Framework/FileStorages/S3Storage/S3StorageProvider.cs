@@ -60,7 +60,9 @@ public class S3StorageProvider : IAllevikFileStorage
                         CustomS3CertificateValidator);
                 }
 
-                _s3Client = new AmazonS3Client(awsCredentials, s3Config);
+                // Of two concurrent first calls, one keeps its client and the other disposes its own.
+                var client = new AmazonS3Client(awsCredentials, s3Config);
+                if (Interlocked.CompareExchange(ref _s3Client, client, null) != null) client.Dispose();
 
             }
             return _s3Client;
@@ -158,12 +160,18 @@ public class S3StorageProvider : IAllevikFileStorage
         // With Delimiter "/" only one level is listed. For prefix "a/" with keys "a/x.txt" and
         // "a/b/y.txt", S3Objects holds "a/x.txt" and CommonPrefixes holds "a/b/". No slash is
         // appended here, so prefix "a" yields only the common prefix "a/".
-        var response = await this.S3Client.ListObjectsV2Async(listRequest, cancellationToken);
         var fileList = new List<string>();
-        foreach (var s3Object in response.S3Objects)
+        ListObjectsV2Response response;
+        do
         {
-            fileList.Add(s3Object.Key);
-        }
+            // One response holds at most one page (1000 entries); the token asks for the next.
+            response = await this.S3Client.ListObjectsV2Async(listRequest, cancellationToken);
+            foreach (var s3Object in response.S3Objects)
+            {
+                fileList.Add(s3Object.Key);
+            }
+            listRequest.ContinuationToken = response.NextContinuationToken;
+        } while (response.IsTruncated);
         return fileList;
     }
 
@@ -175,9 +183,16 @@ public class S3StorageProvider : IAllevikFileStorage
             Prefix = directoryPath,
             Delimiter = "/"
         };
-        var response = await this.S3Client.ListObjectsV2Async(listRequest, cancellationToken);
-        // Prefixes keep their trailing slash, e.g. "a/b/".
-        return response.CommonPrefixes;
+        var directories = new List<string>();
+        ListObjectsV2Response response;
+        do
+        {
+            response = await this.S3Client.ListObjectsV2Async(listRequest, cancellationToken);
+            // Prefixes keep their trailing slash, e.g. "a/b/".
+            directories.AddRange(response.CommonPrefixes);
+            listRequest.ContinuationToken = response.NextContinuationToken;
+        } while (response.IsTruncated);
+        return directories;
     }
 
     public (DateTime LastModified, long Size, string ETag) GetObjectStat(string path, CancellationToken cancellationToken = default)
@@ -208,14 +223,21 @@ public class S3StorageProvider : IAllevikFileStorage
         X509Chain chain,
         System.Net.Security.SslPolicyErrors sslPolicyErrors)
     {
-        // A certificate passes if the platform accepts it. Otherwise it passes only when a chain
-        // built with the configured certificates contains one of them, matched by thumbprint.
+        // A certificate passes if the platform accepts it. Otherwise it passes only when its only
+        // fault is the chain and a chain built with the configured certificates contains one of
+        // them, matched by thumbprint.
         try
         {
             //  如果没有 SSL 错误，直接接受
             if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
             {
                 return true;
+            }
+
+            // A wrong host name or a missing certificate is never overridden.
+            if (sslPolicyErrors != System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
+            {
+                return false;
             }
 
             //  如果没有受信任的证书，拒绝
@@ -388,7 +410,7 @@ public class S3StorageProvider : IAllevikFileStorage
             configurationBuilder.SetBasePath(AppContext.BaseDirectory);
 
             //  添加配置文件
-            configurationBuilder.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
+            configurationBuilder.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false);
 
             //  添加环境特定配置 (如 appsettings.Development.json)
             var environment = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
