@@ -281,8 +281,13 @@ public sealed class AllevikContext : IAllevikContext
                         
                         endpoints.MapGet("/fwdev/auth_info", async httpContext =>
                         {
-                            if(!httpContext.User.Identity.IsAuthenticated)
-                                await httpContext.AuthenticateAsync();
+                            // Without a default scheme there is nothing to try, and the anonymous user is shown.
+                            if(!httpContext.User.Identity.IsAuthenticated
+                               && await httpContext.RequestServices.GetRequiredService<IAuthenticationSchemeProvider>().GetDefaultAuthenticateSchemeAsync() != null)
+                            {
+                                var result = await httpContext.AuthenticateAsync();
+                                if (result.Succeeded) httpContext.User = result.Principal;
+                            }
 
                             var workContext = httpContext.RequestServices.GetRequiredService<IWorkContext>();
 

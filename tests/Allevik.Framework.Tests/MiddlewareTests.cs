@@ -88,24 +88,36 @@ public class MiddlewareTests
     [Fact]
     public async Task Request_statistics_report_switch_and_catch()
     {
-        Assert.True((long)JObject.Parse(await Client.GetStringAsync("/req_stat"))["TotalCounter"] > 0);
+        var refused = JObject.Parse(await Client.GetStringAsync("/req_stat/switch/WcfApiTrafficRecord/on"));
+        Assert.Contains("access_code is required", (string)refused["Desc"]);
+        var token = "?access_code=" + Token;
+        Assert.True((long)JObject.Parse(await Client.GetStringAsync("/req_stat" + token))["TotalCounter"] > 0);
 
-        var on = JObject.Parse(await Client.GetStringAsync("/req_stat/switch/WcfApiTrafficRecord/on"));
+        var on = JObject.Parse(await Client.GetStringAsync("/req_stat/switch/WcfApiTrafficRecord/on" + token));
         Assert.True((bool)on["After"]);
-        var off = JObject.Parse(await Client.GetStringAsync("/req_stat/switch/WcfApiTrafficRecord/off"));
+        var off = JObject.Parse(await Client.GetStringAsync("/req_stat/switch/WcfApiTrafficRecord/off" + token));
         Assert.True((bool)off["Before"]);
-        Assert.Contains("not a valid switch", await Client.GetStringAsync("/req_stat/switch/NoSuchSwitch"));
+        Assert.Contains("not a valid switch", await Client.GetStringAsync("/req_stat/switch/NoSuchSwitch" + token));
 
         var slow = Client.GetStringAsync("/test/slow");
         var seen = false;
         while (!seen && !slow.IsCompleted)
         {
-            var running = JObject.Parse(await Client.GetStringAsync("/req_stat/work_context"));
+            var running = JObject.Parse(await Client.GetStringAsync("/req_stat/work_context" + token));
             seen = running["EventLogs"]["Item1"].Any(x => ((string)x["ContextId"]).EndsWith(":/test/slow"));
             await Task.Delay(50);
         }
         Assert.True(seen);
         Assert.Equal("slow", await slow);
+
+        // The second's report holds every request of that second, not only its last slice.
+        var reported = false;
+        for (var i = 0; i < 30 && !reported; i++, await Task.Delay(100))
+        {
+            var store = JObject.Parse(await Client.GetStringAsync("/req_stat" + token))["Store"];
+            reported = store.Any(x => (long)x["MaxDuration"] >= 3000);
+        }
+        Assert.True(reported);
 
         var thrown = JObject.Parse(await Client.GetStringAsync("/test/throw"));
         Assert.Contains("thrown by the action", (string)thrown["Desc"]);

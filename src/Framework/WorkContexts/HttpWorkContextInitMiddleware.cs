@@ -23,9 +23,14 @@ public class HttpWorkContextInitMiddleware
             $"{context.TraceIdentifier}:{context.Request.Path}");
 
 
-        await _next(context);
-        
-        context.RequestServices.DisposeCurrentWorkContext();
+        try
+        {
+            await _next(context);
+        }
+        finally
+        {
+            context.RequestServices.DisposeCurrentWorkContext();
+        }
     }
 
 }

@@ -102,7 +102,7 @@ namespace Allevik.Framework.WebApp.Middleware
 
         private object GetProcessMemoryInfo()
         {
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
 
             return new
             {

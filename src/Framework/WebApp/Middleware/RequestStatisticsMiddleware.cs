@@ -7,6 +7,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Allevik.Framework.Extensions;
+using Allevik.Framework.WebApp.RequestPiplines;
 using Allevik.Framework.WorkContexts;
 
 namespace Allevik.Framework.WebApp.Middleware
@@ -153,6 +154,7 @@ namespace Allevik.Framework.WebApp.Middleware
             int staticitsPeriodInMillionseconds = 50; // 统计周期
             
             int counter = 0;
+            var secondDurations = new List<long>();
 
             while (true)
             {
@@ -166,6 +168,7 @@ namespace Allevik.Framework.WebApp.Middleware
                 counter++;
                 var currentQueue = Interlocked.Exchange(ref _requestQueue,  new ());
                 _lastSecondsCompletedRequestQty += currentQueue.Count;
+                secondDurations.AddRange(currentQueue);
                 if (counter < 1000 / staticitsPeriodInMillionseconds)
                 {
                     continue;
@@ -178,16 +181,16 @@ namespace Allevik.Framework.WebApp.Middleware
                     InProcessingQty = _runningRequestCounter
                 };
 
-                if (currentQueue.Any())
+                if (secondDurations.Any())
                 {
-                    r.MaxDuration = currentQueue.Max();
-                    r.MinDuration = currentQueue.Min();
+                    r.MaxDuration = secondDurations.Max();
+                    r.MinDuration = secondDurations.Min();
 
                     // Average request duration (milliseconds)
-                    r.AvgDuration = (long)Math.Round(currentQueue.Average());
+                    r.AvgDuration = (long)Math.Round(secondDurations.Average());
                 }
 
-                if (_featureSwitch[FeatureSwitchKeys.WcfApiTrafficRecord])
+                if (_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole])
                 {
                     WriteConsoleMessage($"Total:{_totalRequestCounter} Concurrent:{_lastSecondsCompletedRequestQty} In:{_runningRequestCounter}, MaxDuration:{r.MaxDuration}");
                 }
@@ -211,6 +214,7 @@ namespace Allevik.Framework.WebApp.Middleware
 
                 _store.Enqueue(r);
                 counter = 0;
+                secondDurations.Clear();
                 _lastSecondsCompletedRequestQty = 0;
             }
         }
@@ -252,7 +256,8 @@ namespace Allevik.Framework.WebApp.Middleware
                         SafeSeekToBegin(context.Request.Body);
                     }
                     
-                    _requestPathCache.TryAdd(context.Connection.Id, new RequestPathItem
+                    // One entry per request: requests multiplexed on one connection share its id.
+                    _requestPathCache.TryAdd(context.TraceIdentifier, new RequestPathItem
                     {
                         Path = path1,
                         Stopwatch = stopwatch,
@@ -292,7 +297,7 @@ namespace Allevik.Framework.WebApp.Middleware
             }
             finally
             {
-                _requestPathCache.TryRemove(context.Connection.Id, out _);
+                _requestPathCache.TryRemove(context.TraceIdentifier, out _);
                 EnqueueRequest(stopwatch);
                 stopwatch.Stop();
                 Interlocked.Decrement(ref _runningRequestCounter);
@@ -309,6 +314,8 @@ namespace Allevik.Framework.WebApp.Middleware
 
         private async Task ProcessStatusPage(HttpContext context)
         {
+            // Like the other diagnostic routes that show internals or change state, these need the access token.
+            context.ValidateAccessToken();
             var args = context.Request.Path.ToString().Substring(STATS_PATH.Length).Split("/").Where(x=>x.IsNotNullOrEmpty()).ToList();
             if ( ! args.Any())
             {
@@ -329,8 +336,8 @@ namespace Allevik.Framework.WebApp.Middleware
             var cmd = args[0].ToUpper();
             if (cmd is "CONSOLE")
             {
-                _featureSwitch[FeatureSwitchKeys.WcfApiTrafficRecord] = !_featureSwitch[FeatureSwitchKeys.WcfApiTrafficRecord];
-                WriteConsoleMessage("Console Status Info Output: " + (_featureSwitch[FeatureSwitchKeys.WcfApiTrafficRecord] ? "Enabled" : "Disabled"));
+                _featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole] = !_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole];
+                WriteConsoleMessage("Console Status Info Output: " + (_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole] ? "Enabled" : "Disabled"));
             }
             else if (cmd is "WAIT_PATH")
             {

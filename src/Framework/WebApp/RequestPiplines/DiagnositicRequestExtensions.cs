@@ -250,7 +250,7 @@ namespace Allevik.Framework.WebApp.RequestPiplines
         /// The token is read from the query first and from the header only when the query value is
         /// empty. A missing token throws instead of setting a status code.
         /// </summary>
-        private static void ValidateAccessToken(this HttpContext httpContext)
+        internal static void ValidateAccessToken(this HttpContext httpContext)
         {
             var accessCode = httpContext.Request.GetQueryValueAs<string>(accessCodeKey);
             if (accessCode.IsNullOrEmpty())
