@@ -50,7 +50,8 @@ public class ApiClientTests
         request.AddHeader("X-Api", "rest");
         request.AddCookie("c", "cookie-value");
         request.AddParameter("text/plain", "the body", ParameterType.RequestBody);
-        var response = new RestClient(Url("/test/echo")).Execute(request);
+        var client = new RestClient(Url("/test/echo"));
+        var response = client.Execute(request);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var echo = JObject.Parse(response.Content);
         Assert.Equal("PUT", (string)echo["method"]);
@@ -58,9 +59,11 @@ public class ApiClientTests
         Assert.Equal("cookie-value", (string)echo["cookie"]);
         Assert.Equal("the body", (string)echo["body"]);
 
-        var get = new RestClient(Url("/test/echo")).Execute(new RestRequest(Method.GET));
+        // The same client again: a new request, without the first one's header.
+        var get = client.Execute(new RestRequest(Method.GET));
         Assert.Equal(HttpStatusCode.OK, get.StatusCode);
         Assert.Equal("GET", (string)JObject.Parse(get.Content)["method"]);
+        Assert.Null((string)JObject.Parse(get.Content)["header"]);
     }
 
     [Fact]

@@ -64,6 +64,9 @@ public class FileCheckTests
         var nameTree = PlainPdf(catalogExtra: "/Names << /JavaScript 4 0 R >> ", more: new[] { Text("<< /Names [(doc) 5 0 R] >>"), FlateStream("var x = eval('1');") });
         Assert.Contains("JavaScript", Assert.ThrowsAny<Exception>(() => _checker.CheckFile(nameTree, ".pdf")).Message);
 
+        var actionTree = PlainPdf(catalogExtra: "/Names << /JavaScript 4 0 R >> ", more: new[] { Text("<< /Names [(doc) 5 0 R] >>"), Text("<< /S /JavaScript /JS (app.alert\\(3\\)) >>") });
+        Assert.ThrowsAny<Exception>(() => _checker.CheckFile(actionTree, ".pdf"));
+
         var harmlessTree = PlainPdf(catalogExtra: "/Names << /JavaScript 4 0 R >> ", more: new[] { Text("<< /Names [(doc) 5 0 R] >>"), FlateStream("var x = 1;") });
         _checker.CheckFile(harmlessTree, ".pdf");
 
@@ -87,6 +90,13 @@ public class FileCheckTests
         Assert.EndsWith("第2行第2列", Assert.ThrowsAny<Exception>(() => _checker.CheckFile(formula, ".csv")).Message);
         foreach (var cell in new[] { "+1", "-1", "@SUM(A1)", "\"=quoted\"" })
             Assert.ThrowsAny<Exception>(() => _checker.CheckFile(new MemoryStream(Encoding.UTF8.GetBytes("a\t" + cell)), ".csv"));
+
+        // An upload that can't seek, such as a request body, is checked and not rewound.
+        var zipped = new MemoryStream();
+        using (var gzip = new GZipStream(zipped, CompressionMode.Compress, true))
+            gzip.Write(Encoding.UTF8.GetBytes("name\nx\n"));
+        zipped.Position = 0;
+        _checker.CheckFile(new GZipStream(zipped, CompressionMode.Decompress), ".csv");
 
         var other = new MemoryStream(Encoding.UTF8.GetBytes("=not checked"));
         other.Position = 3;

@@ -26,7 +26,7 @@ public class FileCheckService : IFileCheckService
         }
         // The PDF check leaves the stream unrewound, so this rewind lets the caller read the
         // upload again after checking.
-        if (fileStream.Position != 0 && fileStream.CanSeek)
+        if (fileStream.CanSeek && fileStream.Position != 0)
         {
             fileStream.Seek(0, SeekOrigin.Begin);
         }

@@ -23,8 +23,7 @@ public class PdfCoreHelper
 
     private static bool CheckInternal(Stream fileStream)
     {
-        // The document is closed on the script-found paths and at the end; a FontMatrix hit
-        // returns without closing it.
+        // The document is closed on the script-found paths and at the end.
         var pdfDoc = new PdfDocument(new PdfReader(fileStream));
 
         var catalog = pdfDoc.GetCatalog().GetPdfObject();
@@ -82,6 +81,7 @@ public class PdfCoreHelper
                 {
                     if (IsContainJs(po))
                     {
+                        pdfDoc.Close();
                         return true;
                     }
                 }
@@ -139,6 +139,11 @@ public class PdfCoreHelper
                 {
                     return true; // 发现恶意代码，返回 true
                 }
+            }
+            // Name tree values are usually JavaScript action dictionaries holding /JS.
+            else if (jsObject.IsDictionary() && ContainsPotentiallyMaliciousJavaScript((PdfDictionary) jsObject))
+            {
+                return true;
             }
         }
 

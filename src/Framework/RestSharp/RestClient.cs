@@ -9,20 +9,21 @@ namespace Allevik.Framework.RestSharp
 {
     public class RestClient
     {
-        private readonly HttpRequestMessage requestMessage;
+        private readonly System.Uri requestUri;
 
         public int Timeout { get; set; } = 180;
 
         public RestClient(string url)
         {
-            requestMessage = new HttpRequestMessage();
-            requestMessage.RequestUri = new System.Uri(url);
+            requestUri = new System.Uri(url);
         }
 
         public RestResponse Execute(RestRequest request)
         {
             // https://learn.microsoft.com/zh-cn/aspnet/web-api/overview/advanced/calling-a-web-api-from-a-net-client
             using (var client = AllevikContexts.Context.RootServiceProvider.GetRequiredService<IHttpClientFactory>().CreateClient(NamedHttpClients.Default))
+            // A message can be sent once, so each call builds its own.
+            using (var requestMessage = new HttpRequestMessage { RequestUri = requestUri })
             {
                 if (Timeout > 0)
                     client.Timeout = System.TimeSpan.FromSeconds(Timeout);
