@@ -83,13 +83,12 @@ namespace Allevik.Framework.WebApp.Middleware
 
             foreach(var name in Enum.GetValues(typeof(FeatureSwitchKeys)))
             {
-                var key = Enum.Parse<FeatureSwitchKeys>(name.ToString(), true);
-	            _featureSwitch.TryAdd(key, false);
+	            _featureSwitch.TryAdd((FeatureSwitchKeys)name, false);
             }
             
             // 处理统计队列
-            Task.Factory.StartNew(StaticitsTask);
-            Task.Factory.StartNew(StaticitsBufferClearTask);
+            Task.Factory.StartNew(StatisticsTask);
+            Task.Factory.StartNew(StatisticsBufferClearTask);
         }
 
         private string GetTransactionId(HttpContext context)
@@ -114,7 +113,7 @@ namespace Allevik.Framework.WebApp.Middleware
         /// 定时任务清理过多的历史统计数据.
         /// </summary>
         /// <returns></returns>
-        private async Task StaticitsBufferClearTask()
+        private async Task StatisticsBufferClearTask()
         {
             while (true)
             {
@@ -149,9 +148,9 @@ namespace Allevik.Framework.WebApp.Middleware
             }
         }
 
-        private async Task StaticitsTask()
+        private async Task StatisticsTask()
         {
-            int staticitsPeriodInMillionseconds = 50; // 统计周期
+            int statisticsPeriodInMilliseconds = 50; // 统计周期
             
             int counter = 0;
             var secondDurations = new List<long>();
@@ -164,17 +163,17 @@ namespace Allevik.Framework.WebApp.Middleware
                     break;
                 }
 
-                await Task.Delay(staticitsPeriodInMillionseconds);
+                await Task.Delay(statisticsPeriodInMilliseconds);
                 counter++;
                 var currentQueue = Interlocked.Exchange(ref _requestQueue,  new ());
                 _lastSecondsCompletedRequestQty += currentQueue.Count;
                 secondDurations.AddRange(currentQueue);
-                if (counter < 1000 / staticitsPeriodInMillionseconds)
+                if (counter < 1000 / statisticsPeriodInMilliseconds)
                 {
                     continue;
                 }
 
-                var r = new QueueItem
+                var queueItem = new QueueItem
                 {
                     Logged = DateTime.Now,
                     Concurrent = _lastSecondsCompletedRequestQty,
@@ -183,16 +182,16 @@ namespace Allevik.Framework.WebApp.Middleware
 
                 if (secondDurations.Any())
                 {
-                    r.MaxDuration = secondDurations.Max();
-                    r.MinDuration = secondDurations.Min();
+                    queueItem.MaxDuration = secondDurations.Max();
+                    queueItem.MinDuration = secondDurations.Min();
 
                     // Average request duration (milliseconds)
-                    r.AvgDuration = (long)Math.Round(secondDurations.Average());
+                    queueItem.AvgDuration = (long)Math.Round(secondDurations.Average());
                 }
 
                 if (_featureSwitch[FeatureSwitchKeys.IsOutputStatusInfoToConsole])
                 {
-                    WriteConsoleMessage($"Total:{_totalRequestCounter} Concurrent:{_lastSecondsCompletedRequestQty} In:{_runningRequestCounter}, MaxDuration:{r.MaxDuration}");
+                    WriteConsoleMessage($"Total:{_totalRequestCounter} Concurrent:{_lastSecondsCompletedRequestQty} In:{_runningRequestCounter}, MaxDuration:{queueItem.MaxDuration}");
                 }
                 try
                 {
@@ -202,9 +201,9 @@ namespace Allevik.Framework.WebApp.Middleware
                         NodeName = Environment.MachineName,
                         Logged = DateTime.Now,
                         Concurrent = _lastSecondsCompletedRequestQty,
-                        MaxDuration = r.MaxDuration,
-                        MinDuration = r.MinDuration,
-                        AvgDuration = r.AvgDuration
+                        MaxDuration = queueItem.MaxDuration,
+                        MinDuration = queueItem.MinDuration,
+                        AvgDuration = queueItem.AvgDuration
                     };
                 }
                 catch (Exception ste)
@@ -212,7 +211,7 @@ namespace Allevik.Framework.WebApp.Middleware
                     _logger.LogError(ste, ste.FullMessage());
                 }
 
-                _store.Enqueue(r);
+                _store.Enqueue(queueItem);
                 counter = 0;
                 secondDurations.Clear();
                 _lastSecondsCompletedRequestQty = 0;
@@ -239,7 +238,7 @@ namespace Allevik.Framework.WebApp.Middleware
                     Interlocked.Increment(ref _totalRequestCounter);
                     Interlocked.Increment(ref _runningRequestCounter);
 
-                    var path1 = requestPath;
+                    var recordedPath = requestPath;
                     if (requestPath.Equals("/WcfApi", StringComparison.OrdinalIgnoreCase) 
                         && _featureSwitch[FeatureSwitchKeys.WcfApiTrafficRecord])
                     {
@@ -252,14 +251,14 @@ namespace Allevik.Framework.WebApp.Middleware
 
                         var c = requestToken["c"];
                         var a = requestToken["a"];
-                        path1 = $"/WcfApi/{c}/{a}";
+                        recordedPath = $"/WcfApi/{c}/{a}";
                         SafeSeekToBegin(context.Request.Body);
                     }
                     
                     // One entry per request: requests multiplexed on one connection share its id.
                     _requestPathCache.TryAdd(context.TraceIdentifier, new RequestPathItem
                     {
-                        Path = path1,
+                        Path = recordedPath,
                         Stopwatch = stopwatch,
                         LogId = GetTransactionId(context)
                     });
@@ -361,22 +360,22 @@ namespace Allevik.Framework.WebApp.Middleware
             }
             else if (cmd is "WORK_CONTEXT")
             {
-                int? defaultMinElapsed = null;
-                if (int.TryParse(context.Request.Query["minElapsed"], out var oneMinElapsed))
+                int? minElapsed = null;
+                if (int.TryParse(context.Request.Query["minElapsed"], out var parsedMinElapsed))
                 {
-                    defaultMinElapsed = oneMinElapsed;
+                    minElapsed = parsedMinElapsed;
                 }
-                var r = defaultMinElapsed.HasValue
-                    ? WorkContextTraceTable.Instance.GetWorkContexts(x => x.Elapsed > defaultMinElapsed, STORE_BUFFER_SIZE) 
+                var workContexts = minElapsed.HasValue
+                    ? WorkContextTraceTable.Instance.GetWorkContexts(x => x.Elapsed > minElapsed, STORE_BUFFER_SIZE) 
                     : WorkContextTraceTable.Instance.GetWorkContexts(null, STORE_BUFFER_SIZE);
                 
                 await HandleStatus(context, new
                 {
                     Node = Environment.MachineName,
                     Logged = DateTime.Now,
-                    Count = r.Item1.Count,
+                    Count = workContexts.Item1.Count,
                     LogTransId = GetTransactionId(context),
-                    EventLogs = r
+                    EventLogs = workContexts
                 });
             }
             else if (cmd is "SWITCH")
