@@ -218,7 +218,7 @@ public sealed class AllevikContext : IAllevikContext
             .FindClassesOfType<IAllevikRequestPiplineRegister>(true).Select(configType =>
                 (IAllevikRequestPiplineRegister) Activator.CreateInstance(configType)).ToList();
         var configuration = application.ApplicationServices.GetRequiredService<IConfiguration>();
-        var hostEnvironemt = application.ApplicationServices.GetRequiredService<IHostEnvironment>();
+        var hostEnvironment = application.ApplicationServices.GetRequiredService<IHostEnvironment>();
 
         AllevikRequestPiplineCollection allevikRequestPiplineCollection =
             new AllevikRequestPiplineCollection();
@@ -228,7 +228,7 @@ public sealed class AllevikContext : IAllevikContext
         foreach (var allevikRequestPipline in allevikApplicationBuildFrameworkRegisters)
         {
             allevikRequestPiplineCollection =
-                allevikRequestPipline.Configure(allevikRequestPiplineCollection, configuration, hostEnvironemt);
+                allevikRequestPipline.Configure(allevikRequestPiplineCollection, configuration, hostEnvironment);
         }
 
         var allevikApplicationBuildUserRegisters =
@@ -237,21 +237,20 @@ public sealed class AllevikContext : IAllevikContext
         foreach (var allevikRequestPipline in allevikApplicationBuildUserRegisters.ToList())
         {
             allevikRequestPiplineCollection =
-                allevikRequestPipline.Configure(allevikRequestPiplineCollection, configuration, hostEnvironemt);
+                allevikRequestPipline.Configure(allevikRequestPiplineCollection, configuration, hostEnvironment);
         }
-        var builder = new Dictionary<int, RequestPiplineStage>();
+        var stages = new Dictionary<int, RequestPiplineStage>();
         foreach (var stage in Enum.GetValues(typeof(RequestPiplineStage)))
         {
-            builder.Add((int)stage, Enum.Parse<RequestPiplineStage>(stage.ToString()));
+            stages.Add((int)stage, (RequestPiplineStage)stage);
         }
 
-        foreach(var piplineStage in builder)
+        foreach(var piplineStage in stages)
         {
             var actions = allevikRequestPiplineCollection.Values.Where(x => x.Stage == piplineStage.Value).OrderBy(x => x.StageOrder);
             foreach (var action in actions)
             {
-                var allevikBootstraper = AllevikBootstraper.Logger;
-                allevikBootstraper.LogInformation($"Request Pipline Configure for {action.Name} - {action.Stage}");
+                AllevikBootstraper.Logger.LogInformation($"Request Pipline Configure for {action.Name} - {action.Stage}");
                 action.Action?.Invoke(application);
             }
 
@@ -259,15 +258,13 @@ public sealed class AllevikContext : IAllevikContext
             {
                 case RequestPiplineStage.BeforeRouting:
                 {
-                    var allevikBootstraper = AllevikBootstraper.Logger;
-                    allevikBootstraper.LogInformation($"Request Pipline Configure for UseRouting");
+                    AllevikBootstraper.Logger.LogInformation($"Request Pipline Configure for UseRouting");
                     application.UseRouting();
                     break;
                 }
                 case RequestPiplineStage.BeforeEndpointConfig:
                 {
-                    var allevikBootstraper = AllevikBootstraper.Logger;
-                    allevikBootstraper.LogInformation($"Request Pipline Configure for UseEndpoints");
+                    AllevikBootstraper.Logger.LogInformation($"Request Pipline Configure for UseEndpoints");
                     application.UseEndpoints(endpoints =>
                     {
                         if (allevikApplicationBuildOptions.EndpointRouteBuilder == null)

@@ -80,8 +80,8 @@ public static class AllevikApplication
 
         // SetMinThreads returns false and changes nothing when either value is below the processor
         // count or above the pool maximum; the result is only logged, not checked.
-        var minifyThreadPool = ThreadPool.SetMinThreads(applicationBuildOptions.WorkThreadCount, applicationBuildOptions.CompletionPortThreadCount);
-        bootstrapLogger.LogInformation($@"MinThreads Set Result:{minifyThreadPool}, {nameof(applicationBuildOptions.WorkThreadCount)}:{applicationBuildOptions.WorkThreadCount} {nameof(applicationBuildOptions.CompletionPortThreadCount)}:{applicationBuildOptions.CompletionPortThreadCount}");
+        var minThreadsSet = ThreadPool.SetMinThreads(applicationBuildOptions.WorkThreadCount, applicationBuildOptions.CompletionPortThreadCount);
+        bootstrapLogger.LogInformation($@"MinThreads Set Result:{minThreadsSet}, {nameof(applicationBuildOptions.WorkThreadCount)}:{applicationBuildOptions.WorkThreadCount} {nameof(applicationBuildOptions.CompletionPortThreadCount)}:{applicationBuildOptions.CompletionPortThreadCount}");
 
         // This sets a process-wide default for every ServicePointManager-based connection, not
         // just this host.
@@ -150,7 +150,7 @@ public static class AllevikApplication
         {
             var backlogger = Singleton<AllevikApplicationBuildContext>.Instance.BootstrapLogger;
             backlogger.LogInformation("Invoke Custom ConfigureHostService Logic");
-            (applicationBuildOptions as AllevikApplicationBuildOptions)?.ConfigureHostService?.Invoke(services, allevikApplicationBuildContext, hostBuilderContext);
+            applicationBuildOptions.ConfigureHostService?.Invoke(services, allevikApplicationBuildContext, hostBuilderContext);
             backlogger.LogInformation("Custom ConfigureHostService Logic invoke completed");
         });
 
@@ -200,9 +200,9 @@ public static class AllevikApplication
     /// <summary>
     /// Startup init services run before the request pipeline is configured.
     /// </summary>
-    private static void ConfigureInitServiceAndRequestPipline<TapplicationBuildOptions>(this IApplicationBuilder applicationBuilder,
-        TapplicationBuildOptions allevikApplicationBuildOptions)
-        where TapplicationBuildOptions : AllevikApplicationBuildOptions, new()
+    private static void ConfigureInitServiceAndRequestPipline<TApplicationBuildOptions>(this IApplicationBuilder applicationBuilder,
+        TApplicationBuildOptions allevikApplicationBuildOptions)
+        where TApplicationBuildOptions : AllevikApplicationBuildOptions, new()
     {
         var backlogger = Singleton<AllevikApplicationBuildContext>.Instance.BootstrapLogger;
         backlogger.LogInformation("Invoke ConfigureStartupInitService");
@@ -235,9 +235,9 @@ public static class AllevikApplication
             var hostConfiguration = new DefaultScmHostConfiguration(context.Configuration);
             // Config value is in megabytes, default 100 when absent: 100 * 1024 * 1024 =
             // 104,857,600 bytes.
-            long mbit = hostConfiguration.MaxRequestBodySize ?? 100;
-            var max544RequestBodySize = mbit * 1024L * 1024L;
-            options.Limits.MaxRequestBodySize = max544RequestBodySize; // if don't set default value is: 30 MB
+            long megabytes = hostConfiguration.MaxRequestBodySize ?? 100;
+            var maxRequestBodySize = megabytes * 1024L * 1024L;
+            options.Limits.MaxRequestBodySize = maxRequestBodySize; // if don't set default value is: 30 MB
         });
         bootstrapLogger.LogInformation("Invoke Custom ConfigureWebHostBuilder Logic");
         allevikApplicationBuildOptions?.ConfigureWebHostBuilder?.Invoke(webHostBuilder, allevikApplicationBuildContext);
