@@ -61,10 +61,10 @@ public static class HttpContextExtensions
     {
         // Empty or missing cookies give default(T). A value that cannot be converted to T throws
         // rather than returning default.
-        string lResult = string.Empty;
-        if (obj != null && obj.TryGetValue(cookieName, out lResult) && !string.IsNullOrEmpty(lResult.ToString()))
+        string value = string.Empty;
+        if (obj != null && obj.TryGetValue(cookieName, out value) && !string.IsNullOrEmpty(value))
         {
-            return (T) Convert.ChangeType(lResult.ToString(), typeof(T));
+            return (T) Convert.ChangeType(value, typeof(T));
         }
 
         return default;
@@ -112,9 +112,9 @@ public static class HttpContextExtensions
     private static async Task<string> ReadStreamAsync(Stream stream, Encoding encoding)
     {
         // leaveOpen is true so disposing the reader does not close the request body.
-        using var mReader = new StreamReader(stream, encoding, true, 1024, true);
+        using var reader = new StreamReader(stream, encoding, true, 1024, true);
         stream.Seek(0, SeekOrigin.Begin);
-        var result = await mReader.ReadToEndAsync();
+        var result = await reader.ReadToEndAsync();
         // Rewinds again so the next reader starts at the beginning.
         stream.Seek(0, SeekOrigin.Begin);
         return result;
@@ -129,13 +129,13 @@ public static class HttpContextExtensions
     /// <returns></returns>
     private static T? GetHeaderValueAsInternal<T>(this HttpRequest obj, string headerName)
     {
-        StringValues lTemp = string.Empty;
-        if (obj?.Headers?.TryGetValue(headerName, out lTemp) == true &&
-            !string.IsNullOrEmpty(lTemp.ToString()))
+        StringValues values = string.Empty;
+        if (obj?.Headers?.TryGetValue(headerName, out values) == true &&
+            !string.IsNullOrEmpty(values.ToString()))
         {
             // Several header values are joined by commas before the conversion, so a multi-value
             // header converts as one string.
-            return (T) Convert.ChangeType(lTemp.ToString(), typeof(T));
+            return (T) Convert.ChangeType(values.ToString(), typeof(T));
         }
 
         return default;
@@ -151,12 +151,12 @@ public static class HttpContextExtensions
     /// <returns></returns>
     private static T? GetQueryValueAsInternal<T>(this HttpRequest obj, string queryName)
     {
-        StringValues lTemp = string.Empty;
-        if (obj?.Query?.TryGetValue(queryName, out lTemp) == true && !string.IsNullOrEmpty(lTemp.ToString()))
+        StringValues values = string.Empty;
+        if (obj?.Query?.TryGetValue(queryName, out values) == true && !string.IsNullOrEmpty(values.ToString()))
         {
             // Same rules as the header lookup: empty gives default, and a failed conversion
             // throws.
-            return (T) Convert.ChangeType(lTemp.ToString(), typeof(T));
+            return (T) Convert.ChangeType(values.ToString(), typeof(T));
         }
 
         return default;

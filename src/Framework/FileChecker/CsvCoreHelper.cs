@@ -13,23 +13,23 @@ public class CsvCoreHelper
         string? line;
         // One-based row counter, used only in the error message; a multi-line quoted cell counts
         // as several rows here.
-        int rowLen = 1;
+        int row = 1;
         // Stops at the first offending cell, so only the first hit is reported and the stream is
         // left partly read.
         while ((line = sr.ReadLine()) != null)
         {
             var fields = Split(line);
-            for (int colLen = 0; colLen < fields.Length; colLen++)
+            for (int column = 0; column < fields.Length; column++)
             {
-                var cell = fields[colLen];
+                var cell = fields[column];
                 if (re.IsMatch(cell))
                 {
                     // Column is reported one-based, so the third cell of row 2 is reported as row
                     // 2, column 3.
-                    return (false, $"CSV文件中不能包含=、+、-、@、Tab或回车开头的单元格。第{rowLen}行第{colLen + 1}列");
+                    return (false, $"CSV文件中不能包含=、+、-、@、Tab或回车开头的单元格。第{row}行第{column + 1}列");
                 }
             }
-            rowLen++;
+            row++;
         }
         // The stream is rewound only after a full clean pass, so a later reader starts at byte 0.
         if (fileStream.CanSeek)

@@ -70,14 +70,14 @@ public class PdfCoreHelper
         // is checked as script text.
         for (var idx = 1; idx <= pdfDoc.GetNumberOfPdfObjects(); idx++)
         {
-            PdfObject pbj = pdfDoc.GetPdfObject(idx);
-            if (pbj == null || !pbj.IsDictionary())
+            PdfObject pdfObject = pdfDoc.GetPdfObject(idx);
+            if (pdfObject == null || !pdfObject.IsDictionary())
                 continue;
-            var pdfDict = (PdfDictionary) pbj;
-            var pdfData = pdfDict.GetAsArray(PdfName.FontMatrix);
-            if (pdfData != null)
+            var pdfDict = (PdfDictionary) pdfObject;
+            var fontMatrix = pdfDict.GetAsArray(PdfName.FontMatrix);
+            if (fontMatrix != null)
             {
-                foreach (PdfObject po in pdfData)
+                foreach (PdfObject po in fontMatrix)
                 {
                     if (IsContainJs(po))
                     {

@@ -19,7 +19,7 @@ namespace Allevik.Framework.EntityFrameworkCore.DataEncryption.Internal
             // An empty string becomes null, as does any type other than string or byte[].
             var inputBytes = input switch
             {
-                string value => !string.IsNullOrEmpty(value.ToString()) ? System.Text.Encoding.UTF8.GetBytes(value.ToString())! : null,
+                string value => !string.IsNullOrEmpty(value) ? System.Text.Encoding.UTF8.GetBytes(value) : null,
                 byte[] => input as byte[],
                 _ => null
             };
@@ -30,15 +30,15 @@ namespace Allevik.Framework.EntityFrameworkCore.DataEncryption.Internal
 
             // Default and Base64 store text; any other format stores raw bytes, so TProvider must
             // match the format.
-            object convertBase64 = storageFormat switch
+            object storedValue = storageFormat switch
             {
                 StorageFormat.Default or StorageFormat.Base64  => Convert.ToBase64String(encryptedBytes),
                 _ => encryptedBytes
             };
-            return (TOutput)Convert.ChangeType(convertBase64, typeof(TOutput));
+            return (TOutput)Convert.ChangeType(storedValue, typeof(TOutput));
         }
 
-        private static TModel Decrypt<TInput, TOupout>(TProvider input, IEncryptionProvider encryptionProvider, StorageFormat storageFormat)
+        private static TModel Decrypt<TInput, TOutput>(TProvider input, IEncryptionProvider encryptionProvider, StorageFormat storageFormat)
         {
             var modelType = typeof(TModel);
             
@@ -95,8 +95,7 @@ namespace Allevik.Framework.EntityFrameworkCore.DataEncryption.Internal
                     }
                 }
             }
-            var model = Convert.ChangeType(obj, typeof(TModel));
-            return (TModel)model;
+            return (TModel)Convert.ChangeType(obj, typeof(TModel));
         }
 
 
