@@ -45,8 +45,8 @@ public class RedisConnectionManager : IRedisConnectionManager, IDisposable
 
         // Lock-free fast path. On a miss the lookup is repeated under the semaphore, so only one
         // connect runs per connection string.
-        if (ConnectionCache.TryGetValue(connectionString, out var conn1))
-            return conn1;
+        if (ConnectionCache.TryGetValue(connectionString, out var cachedConn))
+            return cachedConn;
 
         await _connectionLock.WaitAsync().ConfigureAwait(false);
         try
@@ -54,17 +54,17 @@ public class RedisConnectionManager : IRedisConnectionManager, IDisposable
             if (_disposed)
                 throw new ObjectDisposedException(nameof(RedisConnectionManager));
 
-            if (!ConnectionCache.TryGetValue(connectionString, out var conn2))
+            if (!ConnectionCache.TryGetValue(connectionString, out var conn))
             {
                 var options = ConfigurationOptions.Parse(connectionString);
                 // Reconnect backoff starts from 500 ms.
                 options.ReconnectRetryPolicy = new ExponentialRetry(500);
                 // If ConnectAsync throws, nothing is cached and the next call tries again.
-                conn2 = await ConnectionMultiplexer.ConnectAsync(options).ConfigureAwait(false);
-                ConnectionCache[connectionString] = conn2;
+                conn = await ConnectionMultiplexer.ConnectAsync(options).ConfigureAwait(false);
+                ConnectionCache[connectionString] = conn;
             }
 
-            return conn2;
+            return conn;
         }
         finally
         {

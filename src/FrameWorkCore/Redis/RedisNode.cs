@@ -47,8 +47,8 @@ namespace Allevik.FrameWorkCore.Redis
             }
             catch (Exception ex)
             {
-                var _logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
-                _logger.LogError(ex, "RedisNode.GetAsync failed, node: {NodeName}", NodeName);
+                var logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
+                logger.LogError(ex, "RedisNode.GetAsync failed, node: {NodeName}", NodeName);
                 throw;
             }
         }
@@ -72,9 +72,8 @@ namespace Allevik.FrameWorkCore.Redis
             }
             catch (Exception ex)
             {
-                var _logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
-                var message = $"RedisNode command failed";
-                _logger.LogError(ex, message);
+                var logger = AllevikContexts.Context.RootServiceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<RedisNode>();
+                logger.LogError(ex, "RedisNode command failed");
                 // Any failure returns default, which is false for Set and null or 0 for Get.
                 // Callers cannot tell a failure from a real empty result.
                 return default(T);

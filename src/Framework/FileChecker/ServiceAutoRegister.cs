@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
-using Allevik.Framework.Core.NetCore;
 
 namespace Allevik.Framework.FileChecker;
 

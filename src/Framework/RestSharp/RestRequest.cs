@@ -19,21 +19,21 @@ namespace Allevik.Framework.RestSharp
 
         public ParameterType ParameterType { get; private set; }
 
-        public void AddCookie(string v, string cookie)
+        public void AddCookie(string name, string cookie)
         {
-            Cookies.TryAdd(v, cookie);
+            Cookies.TryAdd(name, cookie);
         }
 
-        public void AddHeader(string v1, string v2)
+        public void AddHeader(string name, string value)
         {
-            Headers.TryAdd(v1, v2);
+            Headers.TryAdd(name, value);
         }
 
-        public void AddParameter(string v, string postData, ParameterType requestBody)
+        public void AddParameter(string contentType, string postData, ParameterType parameterType)
         {
-            ContentType = v;
+            ContentType = contentType;
             Content = postData;
-            ParameterType = requestBody;
+            ParameterType = parameterType;
         }
     }
 }

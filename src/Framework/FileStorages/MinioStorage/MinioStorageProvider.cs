@@ -112,11 +112,11 @@ public class MinioStorageProvider : IAllevikFileStorage
         // The listing is non-recursive, so keys in deeper folders show up as directory items, not
         // files.
         var observable = ListObjectAsync(directoryPath, isRecursiveSearch: false, cancellationToken).Replay().AutoConnect();
-        var directoriesList = new List<string>();
-        var subscription = observable.Subscribe(
+        var fileList = new List<string>();
+        observable.Subscribe(
                 item => {
                     if (!item.IsDir) {
-                        directoriesList.Add(item.Key);
+                        fileList.Add(item.Key);
                     }
                 },
                 ex => { },
@@ -126,7 +126,7 @@ public class MinioStorageProvider : IAllevikFileStorage
         // 等待枚举完成
         observable.DefaultIfEmpty().Wait();
 
-        return await Task.FromResult(directoriesList);
+        return await Task.FromResult(fileList);
 
     }
 
@@ -134,7 +134,7 @@ public class MinioStorageProvider : IAllevikFileStorage
     {
         var observable = ListObjectAsync(directoryPath,  isRecursiveSearch: false, cancellationToken).Replay().AutoConnect();
         var directoriesList = new List<string>();
-        var subscription = observable.Subscribe(
+        observable.Subscribe(
                 item => {
                     if (item.IsDir) {
                         // Directory items are the prefixes one level below the listed path.

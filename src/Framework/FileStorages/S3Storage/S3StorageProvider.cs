@@ -1,7 +1,6 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using Microsoft.Extensions.Configuration;
-using Allevik.Framework.FileStorages.S3Storage;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
@@ -289,7 +288,7 @@ public class S3StorageProvider : IAllevikFileStorage
 
             return false;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // Any exception during validation rejects the connection.
             return false;

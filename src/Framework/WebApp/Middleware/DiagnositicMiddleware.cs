@@ -193,16 +193,16 @@ td,th {
         if (user.Identity.IsAuthenticated &&
             user.Identity is System.Security.Claims.ClaimsIdentity identity)
         {
-            var headerInfos = identity.Claims
+            var claims = identity.Claims
             .Select(x => new { Key = x.Type, x.Value })
             .ToList();
-            headerInfos = headerInfos
+            claims = claims
                   .OrderBy(x => x.Key)
                   .ToList();
 
             await Task.CompletedTask;
 
-            return BuildTable(headerInfos);
+            return BuildTable(claims);
         }
 
         return new StringHtmlContent("Not Authenticated");
@@ -231,13 +231,13 @@ td,th {
     public async Task<IHtmlContent> RequestSessionInfo(HttpContext httpContext)
     {
         var requestSessionKeyValues = new Dictionary<string, string>();
-        var requestSesssion = httpContext.RequestServices.GetRequiredService<IRequestSession>();
+        var requestSession = httpContext.RequestServices.GetRequiredService<IRequestSession>();
 
-        requestSesssion.GetType()
+        requestSession.GetType()
         .GetProperties(BindingFlags.Instance | BindingFlags.Public)
         .ForEach(p =>
         {
-            requestSessionKeyValues.TryAdd(p.Name, p.GetValue(requestSesssion, null)?.ToString());
+            requestSessionKeyValues.TryAdd(p.Name, p.GetValue(requestSession, null)?.ToString());
         });
 
         await Task.CompletedTask;

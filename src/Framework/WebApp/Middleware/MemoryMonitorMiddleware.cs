@@ -264,10 +264,10 @@ namespace Allevik.Framework.WebApp.Middleware
                 if (File.Exists("/proc/self/cgroup"))
                 {
                     string cgroup = File.ReadAllText("/proc/self/cgroup");
-                    var matches = System.Text.RegularExpressions.Regex.Match(cgroup, "[0-9a-f]{64}");
-                    if (matches.Success)
+                    var match = System.Text.RegularExpressions.Regex.Match(cgroup, "[0-9a-f]{64}");
+                    if (match.Success)
                     {
-                        return matches.Value;
+                        return match.Value;
                     }
                 }
             }

@@ -39,8 +39,8 @@ namespace Allevik.Framework.WebApp.RequestPiplines
                 if (authCode.IsNotNullOrEmpty())
                 {
                     var auth = new FwdevAuth();
-                    string faAccessKey = auth.GetAccessCode(authCode);
-                    if (faAccessKey.IsNullOrEmpty())
+                    string accessToken = auth.GetAccessCode(authCode);
+                    if (accessToken.IsNullOrEmpty())
                     {
                         statusCode = 401;
                         content = "无效的Code";
@@ -48,7 +48,7 @@ namespace Allevik.Framework.WebApp.RequestPiplines
                     else
                     {
                         statusCode = 200;
-                        content = faAccessKey;
+                        content = accessToken;
                     }
                 }
                 else

@@ -1,5 +1,3 @@
-using Allevik.Framework.Core.StandardLib.ScmRuntimes;
-
 namespace Allevik.Framework.Core.StandardLib.ScmRuntimes
 {
     /// <summary>

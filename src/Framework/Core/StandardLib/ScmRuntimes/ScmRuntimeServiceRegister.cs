@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
-using Allevik.Framework.Core.StandardLib.ScmRuntimes;
 using Allevik.Framework.ScmRuntimes.ScmHostConfigurations;
 using Allevik.Framework.ScmRuntimes.ServerEnvironments;
 
