@@ -9,7 +9,7 @@ public class LogTransactionIdMiddleware
     private const string _logTidKey = "log_tid";
     private const string _handlerNodeKey = "handler-node";
     private const string _processDurationKey = "process-duration";
-    private const string _corsHeader = "Origin-Agent-Cluster";
+    private const string _originAgentClusterHeader = "Origin-Agent-Cluster";
 
     public LogTransactionIdMiddleware(RequestDelegate next)
     {
@@ -41,9 +41,9 @@ public class LogTransactionIdMiddleware
                 // The duration is read when the response starts, not when the pipeline finishes.
                 context.Response.Headers.Add(_processDurationKey, duration == null ? "unknow" : $"{duration.ElapsedMilliseconds}ms");
             }
-            if (!context.Response.Headers.ContainsKey(_corsHeader))
+            if (!context.Response.Headers.ContainsKey(_originAgentClusterHeader))
             {
-                context.Response.Headers.Add(_corsHeader, "?0");
+                context.Response.Headers.Add(_originAgentClusterHeader, "?0");
             }
             await Task.CompletedTask;
         }, context);

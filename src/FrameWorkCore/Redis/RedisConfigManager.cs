@@ -22,25 +22,25 @@ public class RedisConfigManager : IRedisConfigManager
         _encryptService = encryptService;
     }
 
-    private RedisNode? _redisNodes;
+    private RedisNode? _redisNode;
 
     public RedisNode GetNode()
     {
-        if (_redisNodes != null)
+        if (_redisNode != null)
         {
-            return _redisNodes;
+            return _redisNode;
         }
 
         // Double-checked: the node is built at most once per instance. The lock object is static,
         // so it is shared across instances.
         lock (_nodeLock)
         {
-            if(_redisNodes != null)
-                return _redisNodes;
+            if(_redisNode != null)
+                return _redisNode;
 
             var connStr = GetRedisConnectionString();
-            _redisNodes = new RedisNode(NodeName.Default, connStr);
-            return _redisNodes;
+            _redisNode = new RedisNode(NodeName.Default, connStr);
+            return _redisNode;
         }
     }
 
@@ -61,8 +61,8 @@ public class RedisConfigManager : IRedisConfigManager
             // The setting may be stored salt-encrypted; the out value replaces the raw text.
             _encryptService.TrySaltDecrypt(redisConnectionString, out redisConnectionString);
             string result;
-            var connectionString = redisConnectionString.Split(',');
-            var portSplit = connectionString.Last().Split(':'); // 127.0.0.1:6379
+            var connectionStringParts = redisConnectionString.Split(',');
+            var portSplit = connectionStringParts.Last().Split(':'); // 127.0.0.1:6379
             if (portSplit.Length > 1) // 多个值的新文格式
             {
                 var password = "";
@@ -79,7 +79,7 @@ public class RedisConfigManager : IRedisConfigManager
             {
                 // 补全配置参数
                 Dictionary<string, string> options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string cfg in connectionString)
+                foreach (string cfg in connectionStringParts)
                 {
                     string setting = cfg.Trim();
                     if (String.IsNullOrWhiteSpace(setting)) continue;

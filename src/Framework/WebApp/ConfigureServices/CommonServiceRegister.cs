@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Allevik.Framework.ScmRuntimes.ScmHostConfigurations;
 using Allevik.Framework.Core.NetCore.DevProxies;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Allevik.Framework.ScmRuntimes;
 namespace Allevik.Framework.WebApp.ConfigureServices;
 
 public class CommonServiceRegister : IAllevikCoreServiceRegister

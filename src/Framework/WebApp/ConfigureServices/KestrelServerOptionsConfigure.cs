@@ -5,7 +5,6 @@ using Allevik.Framework.ScmRuntimes.ScmHostConfigurations;
 using Allevik.Framework.Core.NetCore.DevProxies;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.IIS.Core;
-using Allevik.Framework.ScmRuntimes;
 namespace Allevik.Framework.WebApp.ConfigureServices;
 
 public class KestrelServerOptionsConfigure : IAllevikCoreServiceRegister

@@ -15,7 +15,6 @@ using Newtonsoft.Json;
 using Allevik.Framework.Core.NetCore.DevProxies;
 using Allevik.Framework.Infrastructure;
 using Allevik.Framework.Infrastructure.TypeFinders;
-using Allevik.Framework.ScmRuntimes;
 using Allevik.Framework.ScmRuntimes.ScmHostConfigurations;
 using Allevik.Framework.ServiceProviders;
 using Allevik.Framework.WebApp.Logging;

@@ -33,10 +33,10 @@ class DevEnvironmentProxyMiddleware
     public async Task Invoke(HttpContext context)
     {
         var forwardConfigs = _devProxySetting.ForwardConfigs;
-        PathString request = context.Request.PathBase + context.Request.Path;
+        PathString requestPath = context.Request.PathBase + context.Request.Path;
         // SingleOrDefault throws when more than one pattern matches, so patterns must not overlap.
         // Matching is case-insensitive and uses the path base plus the path.
-        var forwardConfig = forwardConfigs.SingleOrDefault(x => Regex.IsMatch(request, x.Pattern, RegexOptions.IgnoreCase));
+        var forwardConfig = forwardConfigs.SingleOrDefault(x => Regex.IsMatch(requestPath, x.Pattern, RegexOptions.IgnoreCase));
         if (forwardConfig != null)
         {
             // If forwarding reports false, the request falls through; a Forward rule then ends
